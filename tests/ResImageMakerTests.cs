@@ -58,6 +58,12 @@ public class ResImageMakerTests
         Assert.Equal("newroot", res.GetAttribute("root"));
         Assert.Equal("kept", res.GetAttribute("other"));
         Assert.Equal("data", ((XmlElement)res.FirstChild).GetAttribute("src"));
+
+        // A file that fails to load is left as it is.
+        string malformed = "<ResImageMaker><Res root=\"old\"/></ResImageMaker><Res/>";
+        File.WriteAllText(Path.Combine(dir, "config.xml"), malformed);
+        runTool(dir, "XmlModifier.exe", "config.xml newroot", out output);
+        Assert.Equal(malformed, File.ReadAllText(Path.Combine(dir, "config.xml")));
     }
 
     [Fact]
@@ -75,10 +81,11 @@ public class ResImageMakerTests
     public void ResImageMakerWritesFatAndCramfsDisks()
     {
         string dir = newTree();
-        File.WriteAllText(Path.Combine(dir, "config.xml"), "<ResImageMaker><Res root=\"\">"
+        string config = "<ResImageMaker><Res root=\".\">"
             + "<FirstDisk src=\"data\" dest=\"first.img\" fsType=\"FAT16\"/>"
-            + "<SecondDisk src=\"data\" dest=\"second.img\" fsType=\"CRAMFS\" alignSize=\"64\"/>"
-            + "</Res></ResImageMaker>");
+            + "<SecondDisk src=\"data\" dest=\"second.img\" fsType=\"CRAMFS\" alignSize=\"64\" maxSize=\"{0}\"/>"
+            + "</Res></ResImageMaker>";
+        File.WriteAllText(Path.Combine(dir, "config.xml"), string.Format(config, ""));
         string output;
         runTool(dir, "ResImageMaker.exe", "config.xml", out output);
         Assert.Contains("Res Image make success!", output);
@@ -89,6 +96,11 @@ public class ResImageMakerTests
 
         Assert.Equal(0, run(dir, "fsck.cramfs", "second.img", out output));
         Assert.Equal(0, new FileInfo(Path.Combine(dir, "second.img")).Length % (64 * 1024));
+
+        // mkcramfs refuses an image over maxSize, and the run fails.
+        File.WriteAllText(Path.Combine(dir, "config.xml"), string.Format(config, "1"));
+        runTool(dir, "ResImageMaker.exe", "config.xml", out output);
+        Assert.DoesNotContain("Res Image make success!", output);
     }
 
     [Fact]

@@ -17,8 +17,8 @@ namespace XmlModifier
             {
                 if (System.IO.File.Exists(file))
                 {
-                    _xmlFile = file;
                     _doc.Load(file);
+                    _xmlFile = file;
                 }
             }
             catch (Exception)
@@ -39,8 +39,8 @@ namespace XmlModifier
                     attr.Value = text;
                 }
             }
-            // _xmlFile is set only when the file existed, so a missing file is never created; a
-            // failed Load leaves it set and saves the empty document.
+            // _xmlFile is set only when the file existed and loaded, so a missing file is never
+            // created and a file that fails to load is never overwritten.
             if (_xmlFile != null)
             {
                 _doc.Save(_xmlFile);

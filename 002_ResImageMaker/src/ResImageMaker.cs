@@ -229,13 +229,15 @@ namespace ResImageMaker
 
                 Process cramProc = new Process();
                 cramProc.StartInfo.CreateNoWindow = true;
-                // Standard input and error are redirected but never read; only standard output is
-                // echoed through HandleCramFsOutput.
+                // Standard input is redirected but never written; standard output and error are
+                // both echoed through HandleCramFsOutput.
                 cramProc.StartInfo.RedirectStandardInput = true;
                 cramProc.StartInfo.RedirectStandardOutput = true;
                 cramProc.StartInfo.RedirectStandardError = true;
                 cramProc.StartInfo.UseShellExecute = false;
                 cramProc.OutputDataReceived +=
+                    new DataReceivedEventHandler(HandleCramFsOutput);
+                cramProc.ErrorDataReceived +=
                     new DataReceivedEventHandler(HandleCramFsOutput);
 
                 //构造CRAMFS创建命令
@@ -255,16 +257,17 @@ namespace ResImageMaker
                     cramProc.StartInfo.Arguments += " -size " + _maxSize;
                 }
                 cramProc.Start();
-                // Start the asynchronous read of the output stream.
+                // Start the asynchronous read of the output and error streams.
                 cramProc.BeginOutputReadLine();
+                cramProc.BeginErrorReadLine();
 
-                // The exit code is never checked, so this branch returns true even when mkcramfs
-                // fails.
+                // A non-zero exit code from mkcramfs fails this disk.
                 cramProc.WaitForExit();
+                int exitCode = cramProc.ExitCode;
                 cramProc.Close();
                 cramProc.Dispose();
 
-                return true;
+                return exitCode == 0;
             }
             
             if (fsType != "")
@@ -322,10 +325,12 @@ namespace ResImageMaker
             relativePath = relativePath.Replace('/', '\\');
             while (relativePath != "" && relativePath[0] == '.')
             {
-                // Precondition: a leading '.' must be followed by at least one more character,
-                // since relativePath[1] is read unchecked, and "..\" also needs a third. Example:
-                // ".\res" becomes "res"; "..\res" with root "C:\a\b" becomes root "C:\a" and path
-                // "res".
+                // A bare "." or ".." is read as ".\" or "..\". Example: ".\res" becomes "res";
+                // "..\res" with root "C:\a\b" becomes root "C:\a" and path "res".
+                if (relativePath == "." || relativePath == "..")
+                {
+                    relativePath += '\\';
+                }
                 if (relativePath[1] == '\\')
                 {
                     relativePath = relativePath.Substring(2);
