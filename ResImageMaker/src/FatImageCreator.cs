@@ -311,7 +311,7 @@ namespace ImageCreator
             if (_fatType == FatType.FAT12)
             {
                 // Two 12-bit entries share three bytes.
-                int offset = (int)(n * 3 / 2);
+                long offset = n * 3 / 2;
                 long word = fat[offset] | fat[offset + 1] << 8;
                 word = n % 2 == 0 ? (word & 0xF000) | (value & 0xFFF) : (word & 0xF) | (value & 0xFFF) << 4;
                 put(fat, offset, word, 2);
